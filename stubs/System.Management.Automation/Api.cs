@@ -109,16 +109,14 @@ namespace System.Management.Automation.Runspaces
     {
     }
 
+    // The Exchange snap-in's cmdlets are always there (Organization.cs).
     public class RunspaceConfiguration
     {
-        private readonly List<string> snapIns = new List<string>();
-
         public static RunspaceConfiguration Create() => new RunspaceConfiguration();
 
         public PSSnapInInfo AddPSSnapIn(string name, out PSSnapInException warning)
         {
             warning = null;
-            snapIns.Add(name);
             return new PSSnapInInfo(name);
         }
     }
