@@ -155,12 +155,15 @@ namespace System.Management.Automation
                 .With("AccessRights", (string)p.Attribute("AccessRights")));
         }
 
+        private XElement Assignment(string role, string user) =>
+            root.Elements("RoleAssignment").FirstOrDefault(a =>
+                string.Equals((string)a.Attribute("Role"), role, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals((string)a.Attribute("User"), user, StringComparison.OrdinalIgnoreCase));
+
         private IEnumerable<PSObject> NewManagementRoleAssignment(Shell.Stage stage, List<PSObject> input)
         {
             string role = stage.Named["Role"].ToString(), user = stage.Named["User"].ToString();
-            var assignment = root.Elements("RoleAssignment").FirstOrDefault(a =>
-                string.Equals((string)a.Attribute("Role"), role, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals((string)a.Attribute("User"), user, StringComparison.OrdinalIgnoreCase));
+            var assignment = Assignment(role, user);
             if (assignment == null)
             {
                 assignment = new XElement("RoleAssignment", new XAttribute("Role", role), new XAttribute("User", user));
@@ -173,10 +176,7 @@ namespace System.Management.Automation
         // Without the import/export role the request cmdlets aren't in the user's session.
         private void RequireImportExportRole(string cmdlet)
         {
-            string user = Environment.UserDomainName + "\\" + Environment.UserName;
-            if (!root.Elements("RoleAssignment").Any(a =>
-                    string.Equals((string)a.Attribute("Role"), ImportExportRole, StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals((string)a.Attribute("User"), user, StringComparison.OrdinalIgnoreCase)))
+            if (Assignment(ImportExportRole, Environment.UserDomainName + "\\" + Environment.UserName) == null)
                 throw new CommandNotFoundException(cmdlet);
         }
 
