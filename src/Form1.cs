@@ -90,6 +90,7 @@ namespace WindowsApplication4
         Dictionary<string, Int64> MailBoxSizeList = new Dictionary<string, Int64>();
         private int fileCount = 0;
         private int TotalFileCount = 0;
+        private System.Threading.Mutex mutex;
         #endregion
 
         public void kill_diskshadow()
@@ -122,7 +123,7 @@ namespace WindowsApplication4
             {
                 string mutexId = "c0a76b5a-12ab-45c5-b9d9-d693faa6e7b9";
                 string[] console_args = Environment.GetCommandLineArgs();
-                using (var mutex = new Mutex(false, @"Global\" + mutexId))
+                mutex = new Mutex(false, @"Global\" + mutexId);
                 {
                     if (!mutex.WaitOne(0, false))
                     {
@@ -204,8 +205,8 @@ namespace WindowsApplication4
 
                             if (Checkforclustercancel())
                             {
-                                removeAllInProgressMailbox(mailbox);
-                                removeAllQueuedMailbox(mailbox);
+                                removeAllInProgressMailbox(mailbox, "Import");
+                                removeAllQueuedMailbox(mailbox, "Import");
                                 return;
                             }
                             else
@@ -225,7 +226,7 @@ namespace WindowsApplication4
                                         System.Threading.Thread.Sleep(1000);
                                         if (Checkforclustercancel())
                                         {
-                                            removeclustermailbox(mailbox + "\\" + uniqueName);
+                                            removeclustermailbox(mailbox + "\\" + uniqueName, "Import");
                                             break;
                                         }
                                         curName = "Get-MailboxImportRequest -Name " + uniqueName + " | Get-MailboxImportRequestStatistics -IncludeReport";
@@ -700,9 +701,9 @@ namespace WindowsApplication4
 
                 }
             }
-            catch (Exception )
+            catch (Exception e)
             {
-
+                writetraceforcluster("Error in getdatabaseusers " + e.ToString());
             }
         }
         private Boolean ExchangeRestore(string Backuppath, string databasename)
@@ -1784,7 +1785,7 @@ namespace WindowsApplication4
 
                         StringBuilder chk = new StringBuilder(10240);
 
-                        GetPrivateProfileString(tempserver, "Exchdatabase", "", chk, 255, EDatabaseNamestring);
+                        GetPrivateProfileString(tempserver, "Exchdatabase", "", chk, chk.Capacity, EDatabaseNamestring);
                         string chk1 = chk.ToString() + "\b" + dbinfo.BaseObject.ToString();
 
                         WritePrivateProfileString(tempserver, dbinfo.BaseObject.ToString(), mailboxstring, EDatabaseNamestring);
@@ -2176,7 +2177,7 @@ namespace WindowsApplication4
             try
             {
                 script = "set verbose on \r\n";
-                script = "set context volatile \r\n";
+                script += "set context volatile \r\n";
                 string datadisk = "";
                 datadisk = Applocation.ToString().Substring(0, 3) + "IBVSS";
                 script = script + "set metadata " + datadisk + "\\ib-data.cab\r\n";
@@ -2192,7 +2193,7 @@ namespace WindowsApplication4
 
                 Directory.CreateDirectory(datadisk);
                 StreamWriter writestatus = new StreamWriter(datadisk + "\\vssdisk.cmd");
-                writestatus.Write("START /Wait wscript \"" + scrippath + "\"vss_wait.vbs");
+                writestatus.Write("START /Wait wscript \"" + scrippath + "vss_wait.vbs\"");
                 writestatus.Close();
 
                 Create_waitscript(scrippath);
@@ -2453,6 +2454,7 @@ namespace WindowsApplication4
                     {
                         output_shadow = "5";
                         writetrace("Exited from the Diskshadow with null", 1);
+                        break;
                     }
                     if (output.Contains(volume_id))
                     {
@@ -2856,6 +2858,7 @@ namespace WindowsApplication4
             catch (Exception e)
             {
                 writetrace("Error in exchange_database : " + e.ToString(), 2);
+                return false;
 
             }
 
@@ -2995,8 +2998,8 @@ namespace WindowsApplication4
                 string subject = cert2.Issuer;
                 string issuer = cert2.Subject;
 
-                // Validate the publisher
-                return issuer.Contains(expectedPublisher);
+                // Validate the publisher and the certificate's chain of trust
+                return issuer.Contains(expectedPublisher) && cert2.Verify();
             }
             catch
             {
@@ -3109,11 +3112,11 @@ namespace WindowsApplication4
             return line.Substring(startIndex + 1, length);
         }
 
-        public void removeAllQueuedMailbox(string mailbox)
+        public void removeAllQueuedMailbox(string mailbox, string request = "Export")
         {
             try
             {
-                string aa = "Get-MailboxExportRequest -Mailbox " + QuotePowerShellString(mailbox) + " -Status Queued | Remove-MailboxExportRequest -Confirm:$false";
+                string aa = "Get-Mailbox" + request + "Request -Mailbox " + QuotePowerShellString(mailbox) + " -Status Queued | Remove-Mailbox" + request + "Request -Confirm:$false";
                 Pipeline curpipe = runSpace_cluster.CreatePipeline(aa);
                 Collection<PSObject> curoutput = curpipe.Invoke();
 
@@ -3125,11 +3128,11 @@ namespace WindowsApplication4
             }
         }
 
-        public void removeAllInProgressMailbox(string mailbox)
+        public void removeAllInProgressMailbox(string mailbox, string request = "Export")
         {
             try
             {
-                string Aa = "Get-MailboxExportRequest -Mailbox " + QuotePowerShellString(mailbox) + " -Status InProgress | Remove-MailboxExportRequest -Confirm:$false";
+                string Aa = "Get-Mailbox" + request + "Request -Mailbox " + QuotePowerShellString(mailbox) + " -Status InProgress | Remove-Mailbox" + request + "Request -Confirm:$false";
                 Pipeline curipipe = runSpace_cluster.CreatePipeline(Aa);
                 Collection<PSObject> curoutput = curipipe.Invoke();
 
@@ -3140,12 +3143,12 @@ namespace WindowsApplication4
 
             }
         }
-        public void removeclustermailbox(string mailbox)
+        public void removeclustermailbox(string mailbox, string request = "Export")
         {
             try
             {
 
-                string stringremove_cluster = "Remove-MailboxExportRequest -Identity " + QuotePowerShellString(mailbox) + " -Confirm:$false";
+                string stringremove_cluster = "Remove-Mailbox" + request + "Request -Identity " + QuotePowerShellString(mailbox) + " -Confirm:$false";
 
                 Pipeline removepipe = runSpace_cluster.CreatePipeline(stringremove_cluster);
                 Collection<PSObject> removeoutput = removepipe.Invoke();

@@ -32,6 +32,17 @@ public class DatabaseJobTests
         Assert.Equal("DB01", folder.Ini(ini, "BACKEDUP Databases", "DB1"));
         Assert.Equal("1", folder.Ini(ini, "BACKEDUP Databases", "NODB"));
         Assert.Contains("database :DB02 Reason :: Database dismounted", folder.Trace("IBCOMMON/IBWServiceLog.txt"));
+        // The command file that diskshadow's exec runs hands wscript the whole wait script's path.
+        Assert.Contains("IBCOMMON/vss_wait.vbs: a Windows script, not run here.", File.ReadAllText(folder["IBCOMMON/ExchangeVSS_Trace.txt"]).Replace('\\', '/'));
+    }
+
+    [Fact]
+    public void DatabaseBackup_FailsWhenDiskshadowEndsWithoutAShadowCopy()
+    {
+        using var folder = Databases();
+        folder.Find("DB02").SetAttributeValue("EdbFilePath", "E:\\Exch\\DB02\\DB02.edb");
+        Assert.True(folder.Run(120, "1", "dblist.txt", "C:/Backup/"));
+        Assert.Contains("Failed to create shadow copy", folder.Trace("IBCOMMON/IBWServiceLog.txt"));
     }
 
     [Fact]

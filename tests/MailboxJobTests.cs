@@ -58,6 +58,24 @@ public class MailboxJobTests
     }
 
     [Fact]
+    public void MailboxRestore_CancelledRemovesItsImportRequest()
+    {
+        using var folder = new ProgramFolder();
+        BackUp(folder);
+        // Cancel once the import request is made: the program checks a second later.
+        var cancel = Task.Run(() =>
+        {
+            for (var end = DateTime.Now.AddSeconds(60); DateTime.Now < end && !File.ReadAllText(folder["ExchangeOrganization.xml"]).Contains("<MailboxImportRequest");)
+                Thread.Sleep(20);
+            folder.Write("IBCOMMON/ExchBackupStatus.txt", "3");
+            folder.Write("IBCOMMON/sch_term.txt", "");
+        });
+        Assert.True(folder.Run(60, "ClusterRestore", "cid", "C:\\Backups\\ann.pst"));
+        cancel.Wait();
+        Assert.Empty(folder.SavedOrganization().Elements("MailboxImportRequest"));
+    }
+
+    [Fact]
     public void MailboxRestore_MissingPstEndsTheRequestFailed()
     {
         using var folder = new ProgramFolder();

@@ -39,10 +39,11 @@ namespace System.Management.Automation
                 ["New-MailboxExportRequest"] = (s, input) => NewRequest(s, "MailboxExportRequest"),
                 ["Get-MailboxExportRequest"] = (s, input) => GetRequests(s, "MailboxExportRequest"),
                 ["Get-MailboxExportRequestStatistics"] = (s, input) => Statistics(input, "MailboxExportRequest"),
-                ["Remove-MailboxExportRequest"] = RemoveExportRequest,
+                ["Remove-MailboxExportRequest"] = (s, input) => RemoveRequest(s, input, "MailboxExportRequest"),
                 ["New-MailboxImportRequest"] = (s, input) => NewRequest(s, "MailboxImportRequest"),
                 ["Get-MailboxImportRequest"] = (s, input) => GetRequests(s, "MailboxImportRequest"),
                 ["Get-MailboxImportRequestStatistics"] = (s, input) => Statistics(input, "MailboxImportRequest"),
+                ["Remove-MailboxImportRequest"] = (s, input) => RemoveRequest(s, input, "MailboxImportRequest"),
             };
         }
 
@@ -238,19 +239,19 @@ namespace System.Management.Automation
             input.SelectMany(o => root.Elements(kind).Where(r => Named(r, o.Properties["Name"]?.Value?.ToString()))).Select(ToObject).ToList();
 
         // -Identity MAILBOX\NAME, or the requests handed in by the pipeline.
-        private IEnumerable<PSObject> RemoveExportRequest(Shell.Stage stage, List<PSObject> input)
+        private IEnumerable<PSObject> RemoveRequest(Shell.Stage stage, List<PSObject> input, string kind)
         {
             var names = input.Select(o => o.Properties["Name"]?.Value?.ToString()).ToList();
             if (stage.Named.TryGetValue("Identity", out var identity))
             {
                 string text = identity.ToString();
                 int slash = text.LastIndexOf('\\');
-                var request = root.Elements("MailboxExportRequest").FirstOrDefault(r =>
+                var request = root.Elements(kind).FirstOrDefault(r =>
                     Named(r, text.Substring(slash + 1)) && (slash < 0 || IsMailbox(Mailbox((string)r.Attribute("Mailbox")), text.Substring(0, slash))))
                     ?? throw new InvalidOperationException("The request '" + text + "' couldn't be found.");
                 names.Add(request.Attribute("Name").Value);
             }
-            foreach (var request in root.Elements("MailboxExportRequest").Where(r => names.Any(n => Named(r, n))).ToList())
+            foreach (var request in root.Elements(kind).Where(r => names.Any(n => Named(r, n))).ToList())
             {
                 request.Remove();
                 changed = true;
