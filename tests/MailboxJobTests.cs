@@ -58,7 +58,7 @@ public class MailboxJobTests
     }
 
     [Fact]
-    public void MailboxRestore_CancelledRemovesItsImportRequest()
+    public async Task MailboxRestore_CancelledRemovesItsImportRequest()
     {
         using var folder = new ProgramFolder();
         BackUp(folder);
@@ -71,7 +71,7 @@ public class MailboxJobTests
             folder.Write("IBCOMMON/sch_term.txt", "");
         });
         Assert.True(folder.Run(60, "ClusterRestore", "cid", "C:\\Backups\\ann.pst"));
-        cancel.Wait();
+        await cancel;
         Assert.Empty(folder.SavedOrganization().Elements("MailboxImportRequest"));
     }
 
